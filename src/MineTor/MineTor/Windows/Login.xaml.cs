@@ -503,7 +503,7 @@ namespace MineTor
         /// </summary>
         /// <param name="password"></param>
         /// <returns></returns>
-        private static string ProtectPassword(string password)
+        internal static string ProtectPassword(string password)
         {
             if (string.IsNullOrEmpty(password))
             {

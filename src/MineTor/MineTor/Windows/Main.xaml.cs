@@ -112,6 +112,7 @@ namespace MineTor
             System.Threading.Thread.Sleep(5000);
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            ServicePointManager.ServerCertificateValidationCallback = ValidateRemoteCertificate;
 
             var webClient = new WebClient();
             
@@ -358,7 +359,7 @@ namespace MineTor
 
                     if (Properties.Settings.Default.Password.Length > 0)
                     {
-                        Properties.Settings.Default.Password = newPassword;
+                        Properties.Settings.Default.Password = Login.ProtectPassword(newPassword);
                         Properties.Settings.Default.Save();
                     }
                 }
