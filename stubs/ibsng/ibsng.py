@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the IBSng user panels that MineTor logs in to (pnl.panel.example for Ping Reducer and
 pnl2.panel.example for Speed Booster). It is a small HTTP proxy on 127.0.0.1. Point the client's web proxy at it, and
-it answers those two hosts' log-in page, connection_log.php and change_pass.php from a JSON file of accounts.
+it answers those two hosts' log-in page, connection_log.php and change_pass.php from a JSON file of accounts. The
+log-in page and change_pass.php read their fields from a POSTed form, as the panel's forms send them.
 
     python3 stubs/ibsng/ibsng.py [--port PORT] [--data FILE]
 
@@ -88,14 +89,18 @@ class Panel:
 class Handler(BaseHTTPRequestHandler):
     panel = None
 
-    def do_GET(self):
+    def do_POST(self):
+        self.do_GET(self.rfile.read(int(self.headers.get("Content-Length", "0"))).decode("utf-8"))
+
+    def do_GET(self, form=""):
         url = urlsplit(self.path)
         host = url.hostname or self.headers.get("Host", "").split(":")[0]
         if host not in HOSTS:
             return self.reply(502, f"no route to {host}")
         query = {k: v[0] for k, v in parse_qs(url.query, keep_blank_values=True).items()}
+        form = {k: v[0] for k, v in parse_qs(form, keep_blank_values=True).items()}
         if url.path == BASE:
-            status, body, session = self.panel.login(query)
+            status, body, session = self.panel.login(form)
             return self.reply(status, body, session)
         page = url.path[len(BASE):] if url.path.startswith(BASE) else None
         if page not in ("connection_log.php", "change_pass.php"):
@@ -107,7 +112,7 @@ class Handler(BaseHTTPRequestHandler):
         if page == "connection_log.php":
             self.reply(*self.panel.connection_log(account, query))
         else:
-            self.reply(*self.panel.change_pass(account, query))
+            self.reply(*self.panel.change_pass(account, form))
 
     def session(self):
         for part in self.headers.get("Cookie", "").split(";"):

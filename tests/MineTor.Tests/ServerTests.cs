@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -22,7 +23,7 @@ namespace MineTor.Tests
                 }
                 else
                 {
-                    completion.SetResult(server.ParseLoginResponse(e.Result));
+                    completion.SetResult(server.ParseLoginResponse(Encoding.UTF8.GetString(e.Result)));
                 }
             });
 
@@ -75,6 +76,7 @@ namespace MineTor.Tests
             Assert.Equal("10.00", rows[0].BytesIn);
             Assert.Equal("5.00", rows[0].BytesOut);
             Assert.Equal("10:00:00 2026-12-03", rows[1].LoginTime);
+            Assert.Equal("25:05:30", rows[1].Duration);
             Assert.Equal("20:15:00 2026-12-01", rows[2].LoginTime);
 
             // Under a larger limit, the whole range: the connections of 2026-11-30 and 2026-12-06 lie outside it

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Net;
+using System.Text;
 
 namespace MineTor
 {
@@ -27,7 +28,7 @@ namespace MineTor
                 LogoutTime = temp[1] + " " + temp[0];
 
                 TimeSpan temp2 = TimeSpan.FromSeconds(double.Parse(data[3].Trim()));
-                Duration = String.Format("{0:D2}:{1:D2}:{2:D2}", temp2.Hours, temp2.Minutes, temp2.Seconds);
+                Duration = String.Format("{0:D2}:{1:D2}:{2:D2}", (int)temp2.TotalHours, temp2.Minutes, temp2.Seconds);
 
                 BytesIn = (float.Parse(data[1]) / 1024f / 1024f).ToString("0.00");
 
@@ -98,10 +99,10 @@ namespace MineTor
         private string m_pingReducerUrl = "http://pnl.panel.example/IBSng/user/";
         private string m_speedBoosterUrl = "http://pnl2.panel.example/IBSng/user/";
 
-        public Server(DownloadStringCompletedEventHandler eventHandler)
+        public Server(UploadValuesCompletedEventHandler eventHandler)
         {
             m_webClient = new CookieAwareWebClient();
-            m_webClient.DownloadStringCompleted += eventHandler;
+            m_webClient.UploadValuesCompleted += eventHandler;
         }
 
         public void Login(ServiceType serviceType, ConnectionProtocol connectionProtocol, string username, string password)
@@ -122,14 +123,14 @@ namespace MineTor
             parameters.Add("normal_password", password);
             parameters.Add("lang", "en");
 
-            m_webClient.QueryString = parameters;
+            m_webClient.QueryString.Clear();
 
             m_connectedServiceType = serviceType;
             m_connectedConnectionProtocol = connectionProtocol;
             m_username = username;
             m_password = password;
 
-            m_webClient.DownloadStringAsync(address);
+            m_webClient.UploadValuesAsync(address, parameters);
         }
 
         public LoginResult ParseLoginResponse(string response)
@@ -248,11 +249,11 @@ namespace MineTor
             parameters.Add("new_normal_password1", newPassword);
             parameters.Add("new_normal_password2", newPassword);
 
-            m_webClient.QueryString = parameters;
+            m_webClient.QueryString.Clear();
 
             try
             {
-                if (m_webClient.DownloadString(address).Contains("Changed Successfully"))
+                if (Encoding.UTF8.GetString(m_webClient.UploadValues(address, parameters)).Contains("Changed Successfully"))
                 {
                     m_password = newPassword;
                     return true;

@@ -195,7 +195,7 @@ namespace MineTor
             }
             
             // Restore saved settings
-            cboServers.SelectedIndex = Properties.Settings.Default.Server;
+            cboServers.SelectedIndex = Math.Min(Properties.Settings.Default.Server, cboServers.Items.Count - 1);
         }
         
         /// <summary>
@@ -248,7 +248,7 @@ namespace MineTor
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
+        private void DownloadStringCompleted(object sender, UploadValuesCompletedEventArgs e)
         {
             if (e.Error != null)
             {
@@ -257,7 +257,7 @@ namespace MineTor
                 return;
             }
 
-            Server.LoginResult result = m_server.ParseLoginResponse(e.Result);
+            Server.LoginResult result = m_server.ParseLoginResponse(Encoding.UTF8.GetString(e.Result));
 
             switch (result)
             {
