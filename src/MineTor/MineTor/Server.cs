@@ -27,8 +27,8 @@ namespace MineTor
                 temp = data[5].Trim().Split(' ');
                 LogoutTime = temp[1] + " " + temp[0];
 
-                TimeSpan temp2 = TimeSpan.FromSeconds(double.Parse(data[3].Trim()));
-                Duration = String.Format("{0:D2}:{1:D2}:{2:D2}", (int)temp2.TotalHours, temp2.Minutes, temp2.Seconds);
+                TimeSpan duration = TimeSpan.FromSeconds(double.Parse(data[3].Trim()));
+                Duration = String.Format("{0:D2}:{1:D2}:{2:D2}", (int)duration.TotalHours, duration.Minutes, duration.Seconds);
 
                 BytesIn = (float.Parse(data[1]) / 1024f / 1024f).ToString("0.00");
 
