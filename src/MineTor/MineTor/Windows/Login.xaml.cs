@@ -24,7 +24,7 @@ namespace MineTor
         
         public Login()
         {
-            m_server = new Server(DownloadStringCompleted);
+            m_server = new Server(UploadValuesCompleted);
             m_rasdial = new Rasdial(Properties.Settings.Default.Guid);
             
             InstallCertificates();
@@ -248,7 +248,7 @@ namespace MineTor
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void DownloadStringCompleted(object sender, UploadValuesCompletedEventArgs e)
+        private void UploadValuesCompleted(object sender, UploadValuesCompletedEventArgs e)
         {
             if (e.Error != null)
             {
