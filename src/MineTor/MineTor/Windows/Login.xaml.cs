@@ -159,7 +159,7 @@ namespace MineTor
 
             if (cboServiceType.SelectedIndex == 0)
             {
-                if ((sender as RadioButton) == optPptp || (sender as RadioButton) == optL2tp)
+                if (sender == optPptp || sender == optL2tp)
                 {
                     for (int i = 0; i < 11; i++)
                     {
@@ -170,7 +170,7 @@ namespace MineTor
                         cboServers.Items.Add(item);
                     }
                 }
-                else if ((sender as RadioButton) == optSecure)
+                else if (sender == optSecure)
                 {
                     for (int i = 0; i < 5; i++)
                     {
