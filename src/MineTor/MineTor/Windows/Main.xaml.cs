@@ -45,7 +45,7 @@ namespace MineTor
         private void frmMain_Loaded(object sender, RoutedEventArgs e)
         {
             webNews.Visibility = Visibility.Hidden;
-            webNews.Source = new Uri("http://vpnportal.example/pfile/News.html");
+            webNews.Source = new Uri(Properties.Resources.NewsUrl);
 
             string serviceType = "کاهش پینگ تایم";
 
